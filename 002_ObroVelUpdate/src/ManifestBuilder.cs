@@ -44,24 +44,11 @@ public static class ManifestBuilder
                 chunks.Add(new ManifestChunk(sha, bytes.Length, written.TryGetValue(sha, out var s) ? s : published[sha]));
             }
 
-            // Files under 8 MB are stored as one chunk. An empty file gets no chunks but is still
-            // hashed and listed.
-            if (stream.Length < 8L * 1024 * 1024)
+            Cut(stream, prm, (span, data) =>
             {
-                var data = new byte[stream.Length];
-                stream.ReadExactly(data);
                 whole.AppendData(data);
-                if (data.Length > 0)
-                    Store(Hashing.Sha256Hex(data), data);
-            }
-            else
-            {
-                FastCdc.Chunk(stream, prm, (span, data) =>
-                {
-                    whole.AppendData(data);
-                    Store(span.Sha256, data);
-                });
-            }
+                Store(span.Sha256, data);
+            });
 
             var total = stream.Length;
             files.Add(new ManifestFile(rel, total, Convert.ToHexStringLower(whole.GetHashAndReset()), chunks));
@@ -74,6 +61,24 @@ public static class ManifestBuilder
             Chunking = prm, Files = files,
         };
         return (manifest, written.Count);
+    }
+
+    /// <summary>
+    /// Cuts a file the way a build is cut; the updater cuts an installed file the same way to find
+    /// the chunks it already has. Files under 8 MB are one chunk; an empty file gets no chunks but
+    /// is still hashed and listed.
+    /// </summary>
+    public static void Cut(Stream stream, ChunkingParameters prm, Action<ChunkSpan, ReadOnlySpan<byte>> onChunk)
+    {
+        if (stream.Length < UpdateManifest.ChunkThreshold)
+        {
+            var data = new byte[stream.Length];
+            stream.ReadExactly(data);
+            if (data.Length > 0)
+                onChunk(new ChunkSpan(0, data.Length, Hashing.Sha256Hex(data)), data);
+        }
+        else
+            FastCdc.Chunk(stream, prm, onChunk);
     }
 
     private static long WriteObject(string root, string sha, ReadOnlySpan<byte> bytes)

@@ -94,7 +94,12 @@ public static class UpdateConfig
         false;
 #endif
 
-    public static Uri ManifestUrl => new(ReleaseManifestUrl);
+    /// <summary>
+    /// In a Debug build only, OBROVEL_MANIFEST_URL replaces the compiled-in URL, so a build can be
+    /// pointed at a server on this machine; a release keeps the locked host.
+    /// </summary>
+    public static Uri ManifestUrl =>
+        new(DebugBuild && Environment.GetEnvironmentVariable("OBROVEL_MANIFEST_URL") is { Length: > 0 } url ? url : ReleaseManifestUrl);
 
     public static string InstallDir => AppContext.BaseDirectory;
 
