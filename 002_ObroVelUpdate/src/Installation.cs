@@ -25,8 +25,9 @@ public static partial class Installation
     private static readonly JsonSerializerOptions SetupJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
 
     /// <summary>Where install/uninstall manage OS integration. When set, a scratch directory stands in
-    /// for the real computer; this build always uses the real computer.</summary>
-    public static string? Sandbox => null;
+    /// for the real computer: in a Debug build, the folder OBROVEL_SANDBOX names; a release always
+    /// uses the real computer.</summary>
+    public static string? Sandbox => UpdateConfig.DebugBuild ? Environment.GetEnvironmentVariable("OBROVEL_SANDBOX") : null;
 
     /// <summary>Windows' own per-user "choose a folder" default — the same place installers use.</summary>
     public static string DefaultInstallDir =>
