@@ -182,13 +182,13 @@ public sealed class LauncherWindow : Window {
             // install, HTTP errors and timeouts as offline, and any other IO or access error as a
             // disk problem carrying its own message.
             var kind = e is UpdateException ue ? ue.Error
-                     : e is InvalidDataException ? UpdateError.NotInstalled
-                     : e is System.Net.Http.HttpRequestException or OperationCanceledException ? UpdateError.NetworkFailure
-                     : UpdateError.DiskFailure;
+                     : e is InvalidDataException ? UpdateError.Invalid
+                     : e is System.Net.Http.HttpRequestException or OperationCanceledException ? UpdateError.Offline
+                     : UpdateError.Disk;
             string text = kind switch {
-                UpdateError.NetworkFailure => Strings.Offline,
+                UpdateError.Offline        => Strings.Offline,
                 UpdateError.GameRunning    => Strings.GameRunning,
-                UpdateError.NotInstalled   => Strings.Invalid,
+                UpdateError.Invalid        => Strings.Invalid,
                 _                          => Strings.Disk(e.Message),
             };
             ShowError(text);

@@ -163,11 +163,11 @@ public sealed partial class SetupWindow : Window
         _space.Foreground = Brand.Muted;
         var dir = _path.Text?.Trim() ?? "";
         var problem = Installation.CheckTarget(dir);
-        if (problem != TargetProblem.Ok)
+        if (problem != TargetProblem.None)
         {
             _space.Text = problem switch
             {
-                TargetProblem.UnderProgramFiles => Strings.ProgramFilesFolder,
+                TargetProblem.ProgramFiles => Strings.ProgramFilesFolder,
                 TargetProblem.NotEmpty => Strings.FolderNotEmpty,
                 _ => Strings.BadFolder,
             };
@@ -193,7 +193,7 @@ public sealed partial class SetupWindow : Window
             _space.Text = "";
 
         // Colour doubles as the error flag: any branch above that set Danger blocks the install.
-        bool ok = problem == TargetProblem.Ok && _target is not null
+        bool ok = problem == TargetProblem.None && _target is not null
             && _space.Foreground != Brand.Danger;
         _install.IsEnabled = ok && !_busy;
         return ok;
