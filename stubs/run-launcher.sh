@@ -70,6 +70,7 @@ export OBROVEL_MANIFEST_URL=http://127.0.0.1:$port/manifest.json
 export OBROVEL_SANDBOX=$run/sandbox
 export PATH=$root/stubs:\$PATH
 export DISPLAY=$display
+export GSETTINGS_BACKEND=memory
 EOF
 echo "serving $run/server at http://127.0.0.1:$port/ on display $display"
 run_program "$run/downloads/ObroVelLauncher"
