@@ -117,9 +117,12 @@ static class Brand {
     /// as a PNG and shuts down. Otherwise returns at once.
     public static async Task CaptureIfRequestedAsync(Window window, Action shutdown) {
         if (Environment.GetEnvironmentVariable("OBROVEL_CAPTURE") is not { Length: > 0 } file) return;
-        var frame = new TaskCompletionSource();
-        window.RequestAnimationFrame(_ => frame.TrySetResult());
-        await frame.Task;
+        // A few frames, so that a state change such as the gauge leaving its moving bar has settled.
+        for (int i = 0; i < 10; i++) {
+            var frame = new TaskCompletionSource();
+            window.RequestAnimationFrame(_ => frame.TrySetResult());
+            await frame.Task;
+        }
         var scale = window.RenderScaling;
         using (var bitmap = new RenderTargetBitmap(PixelSize.FromSize(window.ClientSize, scale), new Vector(96 * scale, 96 * scale))) {
             bitmap.Render(window);
