@@ -12,10 +12,11 @@ public static class Log
     public static void Init(string file)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        // A log over 2 MB is deleted at start, which keeps it from growing without bound. Init
-        // itself can throw, since it is not guarded.
+        // A log over 2 MB is deleted at start, which keeps it from growing without bound. A log
+        // that may not be deleted is kept, and Write then drops what it cannot append.
         if (File.Exists(file) && new FileInfo(file).Length > 2 * 1024 * 1024)
-            File.Delete(file);
+            try { File.Delete(file); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         _file = file;
     }
 
@@ -26,10 +27,10 @@ public static class Log
     private static void Write(string level, string msg)
     {
         if (_file is null) return;
-        // The lock keeps lines written from several threads from interleaving. IO errors are
-        // dropped, but UnauthorizedAccessException is not caught.
+        // The lock keeps lines written from several threads from interleaving. IO errors and a
+        // denied write are dropped.
         lock (Gate)
             try { File.AppendAllText(_file, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {msg}{Environment.NewLine}"); }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 }

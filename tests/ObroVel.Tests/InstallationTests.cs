@@ -19,7 +19,19 @@ public sealed class InstallationTests : Scratch
     public void InstallCopiesTheLauncherAndMakesShortcutsAndTheUninstallEntry()
     {
         var folder = Path.Combine(Root, "Games", "ObroVel");
-        var exe = InstallLauncher(folder);
+        // A log over 2 MB that may be neither deleted nor appended to fails nothing.
+        var logs = Dir("logs");
+        var log = Path.Combine(logs, "launcher.log");
+        File.WriteAllBytes(log, new byte[3 * 1024 * 1024]);
+        string exe;
+        Lock(log, true);
+        Lock(logs, true);
+        try
+        {
+            Log.Init(log);
+            exe = InstallLauncher(folder);
+        }
+        finally { Lock(logs, false); Lock(log, false); }
 
         Assert.Equal(Path.Combine(folder, Installation.LauncherExe), exe);
         Assert.Equal([1, 2, 3], File.ReadAllBytes(exe));
