@@ -169,7 +169,7 @@ public static partial class Installation
         // A missing, corrupt or unreadable file yields null rather than an exception, so the
         // caller treats the folder as having no saved choices.
         try { return File.Exists(f) ? JsonSerializer.Deserialize<SetupInfo>(File.ReadAllBytes(f), SetupJson) : null; }
-        catch (Exception e) when (e is JsonException or IOException) { return null; }
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { return null; }
     }
 
     public static void WriteSetup(string dir, SetupInfo info)
