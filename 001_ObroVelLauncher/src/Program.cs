@@ -20,7 +20,7 @@ static class Program {
         // The install directory gets the log only when an install already exists; otherwise it
         // goes to the temp folder, because the directory may not exist yet.
         Log.Init(Mode == LauncherMode.Play ? Path.Combine(installDir, ".kl-install", "launcher.log")
-                                                  : Path.Combine(Path.GetTempPath(), "ObroVel-launcher.log"));
+                                           : Path.Combine(Path.GetTempPath(), "ObroVel-launcher.log"));
         Log.Info($"launcher {Version} starting in {installDir} ({Mode})");
 
         bool restarted = args.Contains("--updated");
