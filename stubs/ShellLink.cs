@@ -1,5 +1,5 @@
 // Stand-in for the Windows shell's link object and COM release, compiled instead of
-// 002_ObroVelUpdate/src/ShellLink.cs when the build is not for Windows (see ObroVelUpdate.csproj).
+// ObroVel.Update/src/ShellLink.cs when the build is not for Windows (see ObroVelUpdate.csproj).
 // A .lnk file here is plain text: target, working folder, description and icon, one a line.
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;

@@ -46,8 +46,8 @@ rm -rf "$run"
 mkdir -p "$run/build" "$run/server" "$run/sandbox"
 
 # The launcher as a user downloads it (Debug, so the settings above apply), and a newer one for the build.
-dotnet publish "$root/001_ObroVelLauncher" -c Debug --ucr -o "$run/downloads"
-dotnet publish "$root/001_ObroVelLauncher" -c Debug --ucr -p:Version=1.0.1 -o "$run/next"
+dotnet publish "$root/ObroVel.Launcher" -c Debug --ucr -o "$run/downloads"
+dotnet publish "$root/ObroVel.Launcher" -c Debug --ucr -p:Version=1.0.1 -o "$run/next"
 cp "$run/next/ObroVelLauncher" "$run/build/ObroVelLauncher.exe"
 cc -O2 -o "$run/build/ObroVel.exe" "$root/stubs/game.c"
 head -c $((9 * 1024 * 1024)) /dev/urandom > "$run/build/data.pck"
