@@ -14,12 +14,12 @@ static class Program {
     [STAThread]
     public static int Main(string[] args) {
         var installDir = UpdateConfig.InstallDir;
-        Mode = args.Any(a => string.Equals(a, "--uninstall", StringComparison.OrdinalIgnoreCase)) ? LauncherMode.Uninstall
+        Mode = args.Any(a => string.Equals(a, Installation.UninstallArg, StringComparison.OrdinalIgnoreCase)) ? LauncherMode.Uninstall
              : Installation.IsInstalled(installDir) ? LauncherMode.Play
              : LauncherMode.Setup;
         // The install directory gets the log only when an install already exists; otherwise it
         // goes to the temp folder, because the directory may not exist yet.
-        Log.Init(Mode == LauncherMode.Play ? Path.Combine(installDir, ".kl-install", "launcher.log")
+        Log.Init(Mode == LauncherMode.Play ? Path.Combine(installDir, PathRules.StateDirName, "launcher.log")
                                            : Path.Combine(Path.GetTempPath(), "ObroVel-launcher.log"));
         Log.Info($"launcher {Version} starting in {installDir} ({Mode})");
 
@@ -35,7 +35,7 @@ static class Program {
         if (!owner) { _single.Dispose(); _single = null; return 0; }
 
         if (Mode == LauncherMode.Play)
-            CleanupPreviousBinary(attempts: restarted ? 40 : 1, Path.Combine(installDir, ".kl-install", "tmp"), cleanTemp: restarted);
+            CleanupPreviousBinary(attempts: restarted ? 40 : 1, Path.Combine(installDir, PathRules.StateDirName, "tmp"), cleanTemp: restarted);
 
         var exit = BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         ReleaseSingleInstance();

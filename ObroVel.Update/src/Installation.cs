@@ -51,7 +51,7 @@ public static partial class Installation
         ? Path.Combine(s, "uninstall-entry.json")
         : null;
 
-    public static string StateDir(string dir) => Path.Combine(dir, ".kl-install");
+    public static string StateDir(string dir) => Path.Combine(dir, PathRules.StateDirName);
 
     /// <summary>True once something has been installed in <paramref name="dir"/> — the game writes the
     /// manifest, we write setup.json. Either counts, so an install whose manifest fetch failed still
@@ -59,7 +59,7 @@ public static partial class Installation
     public static bool IsInstalled(string dir) =>
         File.Exists(Path.Combine(StateDir(dir), "installed.json")) ||
         File.Exists(Path.Combine(StateDir(dir), SetupFileName)) ||
-        File.Exists(Path.Combine(dir, "obrovel.json")) ||
+        File.Exists(Path.Combine(dir, UpdateManifest.FileName)) ||
         File.Exists(Path.Combine(dir, GameExe));
 
     /// <summary>
@@ -278,7 +278,7 @@ public static partial class Installation
             ["DisplayIcon"] = exe + ",0",
             ["DisplayVersion"] = version,
             ["InstallLocation"] = dir,
-            ["Publisher"] = AppName,
+            ["Publisher"] = Publisher,
             ["URLInfoAbout"] = "https://obrovel.example",
             ["UninstallString"] = "\"" + exe + "\" " + UninstallArg,
             ["InstallDate"] = DateTime.Now.ToString("yyyyMMdd"),
@@ -366,7 +366,7 @@ public static partial class Installation
             // replaced while in use.
             if (File.Exists(file + ".old")) Attempt(file + ".old", () => File.Delete(file + ".old"));
         }
-        var manifest = Path.Combine(dir, "obrovel.json");
+        var manifest = Path.Combine(dir, UpdateManifest.FileName);
         if (File.Exists(manifest)) Attempt(manifest, () => File.Delete(manifest));
         if (Directory.Exists(StateDir(dir))) Attempt(StateDir(dir), () => Directory.Delete(StateDir(dir), true));
 

@@ -25,7 +25,7 @@ public static class ManifestBuilder
             var rel = PathRules.ToManifestPath(buildDir, file);
             // The manifest file itself is excluded, so the export's own obrovel.json never
             // becomes part of the build.
-            if (string.Equals(rel, "obrovel.json", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(rel, UpdateManifest.FileName, StringComparison.OrdinalIgnoreCase))
                 continue;
             PathRules.Require(rel);
 

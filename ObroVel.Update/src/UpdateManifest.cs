@@ -107,7 +107,7 @@ public sealed partial record UpdateManifest
                 // A chunk is at most 64 MiB, and its stored size may be at most twice its size
                 // plus 1024. For example, a 1000-byte chunk may be stored in up to 3024 bytes.
                 if (c == null || !Hashing.IsSha256Hex(c.Sha256) || c.Size < 0 ||
-                    c.Size > 64 << 20 || c.Stored < 0 || c.Stored > (long)c.Size * 2 + 1024)
+                    c.Size > ChunkingParameters.MaxAllowedChunkSize || c.Stored < 0 || c.Stored > (long)c.Size * 2 + 1024)
                     throw Bad("invalid chunk in '" + f.Path + "'");
                 sum += c.Size;
             }
