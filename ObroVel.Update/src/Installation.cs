@@ -143,7 +143,7 @@ public static partial class Installation
     /// distinct chunk, and a margin for the shortcut and uninstall entry we write afterwards.</summary>
     public static long NeededBytes(UpdateManifest m) =>
         InstallBytes(m) +
-        m.AllChunks.DistinctBy(c => c.Sha256).Sum(c => (long)c.Stored) +
+        m.AllChunks.DistinctBy(c => c.Sha256).Sum(c => c.Stored) +
         64L * 1024 * 1024;
 
     /// <summary>

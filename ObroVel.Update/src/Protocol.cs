@@ -1,10 +1,4 @@
-using System.Text.Json.Serialization;
-
-
 namespace ObroVel.Update;
-
-
-
 
 /// <summary>Why an update could not be carried out.</summary>
 public enum UpdateError
@@ -18,7 +12,6 @@ public enum UpdateError
     /// <summary>A disk-related failure.</summary>
     Disk,
 }
-
 
 /// <summary>The UI's verdict on the target folder.</summary>
 public enum TargetProblem

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net.Http;
-
 using System.Linq;
 namespace ObroVel.Update;
 

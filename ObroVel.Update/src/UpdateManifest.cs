@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-
-using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 namespace ObroVel.Update;
 
